@@ -31,12 +31,12 @@ internal static class MinecraftDir
         foreach (var instanceDir in SafeEnumerateDirectories(instancesRoot))
         {
             // cas classique
-            var a = Path.Combine(instanceDir, ".minecraft");
-            if (Directory.Exists(a)) return a;
+            var dotMinecraft = Path.Combine(instanceDir, ".minecraft");
+            if (Directory.Exists(dotMinecraft)) return dotMinecraft;
 
             // parfois l'instance utilise directement "minecraft"
-            var b = Path.Combine(instanceDir, "minecraft");
-            if (Directory.Exists(b)) return b;
+            var minecraft = Path.Combine(instanceDir, "minecraft");
+            if (Directory.Exists(minecraft)) return minecraft;
 
             // si l'instance EST un dossier .minecraft minimal (mods + config)
             if (Directory.Exists(Path.Combine(instanceDir, "mods")) ||
