@@ -9,7 +9,7 @@ internal static class MinecraftDir
     {
         // Priorité CurseForge (instances)
         var cf = TryFindCurseForgeInstanceMinecraftDir();
-        if (!string.IsNullOrEmpty(cf)) return cf!;
+        if (!string.IsNullOrEmpty(cf)) return cf;
 
         // Fallback vanilla
         var vanilla = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".minecraft");
